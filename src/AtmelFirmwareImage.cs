@@ -72,6 +72,7 @@ namespace WelroNia
         public AtmelFirmwareImage(string filename)
         {
             if (filename == null) throw new ArgumentNullException("filename");
+            _signatureWordOffset = 70;  //a Cola.rom file is laid out as the built-in Cola image
             using (FileStream romFileStream = File.OpenRead(filename))
             {
                 LoadImage(romFileStream);                

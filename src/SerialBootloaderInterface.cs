@@ -191,7 +191,7 @@ namespace WelroNia
             return false;
         }
 
-        public byte ReadVersion()
+        public int ReadVersion()
         {
             _port.ReadTimeout = 1000;
             _port.DiscardInBuffer();
@@ -213,6 +213,11 @@ namespace WelroNia
             }
 
             return (byte)(version & 0xFF);
+        }
+
+        public ImageType DeviceType
+        {
+            get { return ImageType.Cola; }
         }
     }
 }

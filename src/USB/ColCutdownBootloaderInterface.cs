@@ -51,6 +51,11 @@ namespace WelroNia.USB
             SendAcknowledgedPacket(buffer);
         }
 
+        public override void RunApplication()
+        {
+            JumpToApplication();
+        }
+
         private void JumpToApplication()
         {
             SendOutReport(new byte[] { (byte)'G' });

@@ -61,6 +61,12 @@ namespace JetBrains.Annotations
   {
   }
 
+  // Base of the view attributes below, so it stays unsealed.
+  [AttributeUsage(AttributeTargets.Parameter)]
+  public class PathReferenceAttribute : Attribute
+  {
+  }
+
   [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter)]
   public sealed class AspMvcViewAttribute : PathReferenceAttribute
   {
