@@ -102,8 +102,6 @@ namespace WelroNia.USB
             if (board == null)
                 return false;
             deviceInterfaceDetailData.DevicePath = board.Path;
-            requiredSize = (uint)(4 + Marshal.SystemDefaultCharSize * (board.Path.Length + 1));
-            deviceInfoData.DevInst = (uint)deviceInterfaceData.Reserved.ToInt64();
             return true;
         }
 
