@@ -13,7 +13,7 @@ namespace WelroNia
         public ArmFirmwareImage()
         {
             Assembly _assembly = Assembly.GetExecutingAssembly();
-            Stream resourceStream = _assembly.GetManifestResourceStream("WelroNia.FirmwareImages.ArmCola.pbin");
+            using Stream resourceStream = _assembly.GetManifestResourceStream("WelroNia.FirmwareImages.ArmCola.pbin");
             if (resourceStream == null)
                 throw new NullReferenceException(String.Format("Can't find the embedded Arm firmware image"));
             LoadApplicationBytes(resourceStream);  //may throw

@@ -38,7 +38,7 @@ namespace WelroNia
             _imageType = imageType;
             Assembly _assembly = Assembly.GetExecutingAssembly();
             SelectImage(imageType, _assembly);
-            Stream resourceStream = _assembly.GetManifestResourceStream(_resourceName);
+            using Stream resourceStream = _assembly.GetManifestResourceStream(_resourceName);
             if (resourceStream == null)
                 throw new NullReferenceException(String.Format(
                   "Can't find the firmware image {0} which should be embedded", _resourceName));

@@ -33,7 +33,7 @@ namespace WelroNia
 				_signatureWordOffset = 254;
 			}
 
-			Stream stream = myAssembly.GetManifestResourceStream(resourceName);
+			using Stream stream = myAssembly.GetManifestResourceStream(resourceName);
 			if (stream == null)
 			{
 				throw new NullReferenceException("Can't find the firmware image which should be embedded");
@@ -47,6 +47,7 @@ namespace WelroNia
 		public FirmwareImage(string filename)
 		{
 			if (filename == null) throw new ArgumentNullException("filename");
+			_signatureWordOffset = 70;   // a Cola.rom file is laid out as the built-in Cola image
 
 			using (FileStream stream = File.OpenRead(filename))
 			{

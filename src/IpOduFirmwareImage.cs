@@ -13,7 +13,7 @@ namespace WelroNia
         public IpOduFirmwareImage()
         {
             Assembly _assembly = Assembly.GetExecutingAssembly();
-            Stream resourceStream = _assembly.GetManifestResourceStream("WelroNia.FirmwareImages.IP_ODU.bin");
+            using Stream resourceStream = _assembly.GetManifestResourceStream("WelroNia.FirmwareImages.IP_ODU.bin");
             if (resourceStream == null)
                 throw new NullReferenceException(String.Format("Can't find the embedded IP_ODU firmware image"));
             LoadApplicationBytes(resourceStream);  //may throw

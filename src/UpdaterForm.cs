@@ -108,9 +108,9 @@ namespace WelroNia
             // them back on.
             SetStartButtonEnables(false);
             // Kept in a field because DoWork branches on it. The worker argument carries only the
-            // port name.
+            // port name: the chosen item, else the name typed in the box.
             _currentOperation = operation;
-            backgroundWorker.RunWorkerAsync(portCombo.SelectedItem);
+            backgroundWorker.RunWorkerAsync(portCombo.SelectedItem ?? portCombo.Text);
         }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
@@ -359,7 +359,7 @@ namespace WelroNia
 
         private void versionCheckButton_Click(object sender, EventArgs e)
         {
-            string portName = portCombo.SelectedItem.ToString();
+            string portName = (portCombo.SelectedItem ?? portCombo.Text).ToString();
             if (portName == "USB")
             {
                 DoUsbVersionCheck();

@@ -177,6 +177,16 @@ namespace WelroNia.USB
             return true;
         }
 
+        /// <summary>
+        /// Ends every read still pending on the board, as cancelled: its event is set, its buffer left as
+        /// it was.
+        /// </summary>
+        public static bool CancelIo(SafeFileHandle file)
+        {
+            BoardOf(file).Cancel();
+            return true;
+        }
+
         public static bool DeviceIoControl(SafeFileHandle device, int ioControlCode, byte[] inBuffer, int inBufferSize,
                                            byte[] outBuffer, int outBufferSize, IntPtr bytesReturned, ref NativeOverlapped overlapped)
         {
@@ -197,8 +207,8 @@ namespace WelroNia.USB
             readonly byte[] _page = new byte[512];
             byte[] _flash = new byte[0];
             readonly Queue<byte[]> _replies = new Queue<byte[]>();
-            byte[] _pendingBuffer;
-            IntPtr _pendingEvent;
+            // Reads still pending take the replies in the order they were posted, as Windows' do.
+            readonly Queue<(byte[] Buffer, IntPtr Event)> _pendingReads = new Queue<(byte[] Buffer, IntPtr Event)>();
 
             public Board(ushort productId, int build, string path)
             {
@@ -211,15 +221,22 @@ namespace WelroNia.USB
             {
                 lock (this)
                 {
-                    _pendingBuffer = null;
                     if (_replies.Count > 0)
                     {
                         _replies.Dequeue().CopyTo(buffer, 0);
                         return true;
                     }
-                    _pendingBuffer = buffer;
-                    _pendingEvent = eventHandle;
+                    _pendingReads.Enqueue((buffer, eventHandle));
                     return false;
+                }
+            }
+
+            public void Cancel()
+            {
+                lock (this)
+                {
+                    while (_pendingReads.Count > 0)
+                        SetEvent(_pendingReads.Dequeue().Event);
                 }
             }
 
@@ -232,14 +249,14 @@ namespace WelroNia.USB
                         return;
                     var input = new byte[65];
                     Array.Copy(reply, 0, input, 1, Math.Min(reply.Length, 64));
-                    if (_pendingBuffer == null)
+                    if (_pendingReads.Count == 0)
                     {
                         _replies.Enqueue(input);
                         return;
                     }
-                    input.CopyTo(_pendingBuffer, 0);
-                    _pendingBuffer = null;
-                    SetEvent(_pendingEvent);
+                    var read = _pendingReads.Dequeue();
+                    input.CopyTo(read.Buffer, 0);
+                    SetEvent(read.Event);
                 }
             }
 

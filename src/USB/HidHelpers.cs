@@ -31,7 +31,7 @@ namespace WelroNia.USB
             IntPtr hDeviceInfo = SetupDiGetClassDevs(ref HidGuid, null, IntPtr.Zero, flags);
 
             // SetupDiGetClassDevs signals failure with INVALID_HANDLE_VALUE, which is -1.
-            if (hDeviceInfo.ToInt32() == -1)
+            if (hDeviceInfo == new IntPtr(-1))
                 throw new DeviceCommsException("Couldn't open USB device tree", new Win32Exception(Marshal.GetLastWin32Error()));
 
             return hDeviceInfo;

@@ -82,8 +82,10 @@ namespace WelroNia.USB
                 // Should receive 997 - "Overlapped I/O is still pending"
                 if (Marshal.GetLastWin32Error() != 997)
                 {
+                    // The error is read before Close, which sets the last error again.
+                    var error = new Win32Exception(Marshal.GetLastWin32Error());
                     _deviceHandle.Close();
-                    throw new DeviceCommsException("UsbComms: Read error", new Win32Exception(Marshal.GetLastWin32Error()));
+                    throw new DeviceCommsException("UsbComms: Read error", error);
                 }
 
                 // The read must already be posted before the write, or a fast reply could be
@@ -100,6 +102,7 @@ namespace WelroNia.USB
             }
             finally
             {
+                CancelPendingIo(eventResponse);
                 pinnedReadNative.Free();
                 pinnedReadBuffer.Free();
             }
@@ -139,8 +142,9 @@ namespace WelroNia.USB
                     // Should receive 997 - "Overlapped I/O is still pending"
                     if (Marshal.GetLastWin32Error() != 997)
                     {
+                        var error = new Win32Exception(Marshal.GetLastWin32Error());
                         _deviceHandle.Close();
-                        throw new DeviceCommsException("UsbComms: Write error", new Win32Exception(Marshal.GetLastWin32Error()));
+                        throw new DeviceCommsException("UsbComms: Write error", error);
                     }
                 }
 
@@ -149,6 +153,7 @@ namespace WelroNia.USB
             }
             finally
             {
+                CancelPendingIo(eventResponse);
                 pinnedWriteNative.Free();
                 pinnedWriteBuffer.Free();
             }
@@ -181,8 +186,9 @@ namespace WelroNia.USB
                     // Should receive 997 - "Overlapped I/O is still pending"
                     if (Marshal.GetLastWin32Error() != 997)
                     {
+                        var error = new Win32Exception(Marshal.GetLastWin32Error());
                         _deviceHandle.Close();
-                        throw new DeviceCommsException("UsbComms: Write error", new Win32Exception(Marshal.GetLastWin32Error()));
+                        throw new DeviceCommsException("UsbComms: Write error", error);
                     }
                 }
 
@@ -191,9 +197,23 @@ namespace WelroNia.USB
             }
             finally
             {
+                CancelPendingIo(eventResponse);
                 pinnedWriteNative.Free();
                 pinnedWriteBuffer.Free();
             }
+        }
+
+        /// <summary>
+        /// An overlapped read or write that hasn't ended (a timeout, or a failure after it was
+        /// posted) is cancelled, and its end waited for, before its buffer, overlapped struct and
+        /// event are let go. A closed handle has had its I/O cancelled already.
+        /// </summary>
+        void CancelPendingIo(WaitHandle completion)
+        {
+            if (_deviceHandle.IsClosed || completion.WaitOne(0, false))
+                return;
+            CancelIo(_deviceHandle);
+            completion.WaitOne();
         }
 
         public void Dispose()
@@ -219,9 +239,22 @@ namespace WelroNia.USB
 
         public bool TryConnectToBootloader(TimeSpan fromSeconds, BackgroundWorker backgroundWorker)
         {
-            // EnsureDeviceIsOpen throws when no device is found, so the "Not connected" path is
-            // reached only through that exception and not through this null check.
-            EnsureDeviceIsOpen();
+            // EnsureDeviceIsOpen throws when no device is found; the device is looked for again
+            // until it is found or the timeout has passed.
+            var timeoutTime = DateTime.UtcNow.Add(fromSeconds);
+            do
+            {
+                try
+                {
+                    EnsureDeviceIsOpen();
+                }
+                catch (DeviceCommsException)
+                {
+                    Thread.Sleep(250);
+                }
+            }
+            while (_deviceHandle == null && DateTime.UtcNow < timeoutTime);
+
             if (_deviceHandle != null)
             {
                 backgroundWorker.ReportProgress(0, "Connected");

@@ -19,12 +19,13 @@ namespace WelroNia.Tests
         }
 
         [Fact]
-        public void SoftwareUpdate_WritesTheColaImageIntoAnOlderAtmelUnit()
+        public void SoftwareUpdate_WritesTheColaImageIntoAnOlderAtmelUnit_OnATypedPort()
         {
             using (var unit = new SerialUnit("atmel", 20, 11))
             using (var form = Updater.Open())
             {
-                Updater.Run(form, "ConnectAndReprogram", unit.Port);
+                Updater.TypePort(form, unit.Port);
+                Updater.Click(form, "connectButton");
 
                 Assert.Equal("Programming complete", Updater.Control<TextBox>(form, "statusText").Text);
                 byte[] expected = PaddedToBlocks(new AtmelFirmwareImage(ImageType.Cola).FirmwareBytes, 256);
@@ -46,14 +47,15 @@ namespace WelroNia.Tests
         }
 
         [Fact]
-        public void VersionCheck_ReadsTheUnitsSoftwareAndFpgaVersions()
+        public void VersionCheck_ShowsTheUnitsSoftwareAndFpgaVersions_OnATypedPort()
         {
             using (var unit = new SerialUnit("atmel", 33, 9))
-            using (var port = new DiagnosticPortInterface(unit.Port))
+            using (var form = Updater.Open())
             {
-                var functions = new DiagnosticFunctions(port);
-                Assert.Equal(33, functions.GetSoftwareVersion());
-                Assert.Equal(9, functions.GetFpgaVersion());
+                Updater.TypePort(form, unit.Port);
+                var messages = Updater.AnswerMessageBoxes(() => Updater.Control<Button>(form, "versionCheckButton").PerformClick());
+
+                Assert.Equal(new[] { "Software v33, vFPGA 9" }, messages);
             }
         }
 

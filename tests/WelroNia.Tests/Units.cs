@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -96,6 +98,57 @@ namespace WelroNia.Tests
         public static T Control<T>(UpdaterForm form, string name) where T : Control
         {
             return (T)form.Controls[name];
+        }
+
+        /// <summary>
+        /// Types a port name into the port box, which leaves no item chosen, as typing does.
+        /// </summary>
+        public static void TypePort(UpdaterForm form, string port)
+        {
+            var ports = Control<ComboBox>(form, "portCombo");
+            // Under Mono, going from a later item straight to none lands on the first item.
+            ports.SelectedIndex = 0;
+            ports.SelectedIndex = -1;
+            ports.Text = port;
+            Assert.Null(ports.SelectedItem);
+        }
+
+        /// <summary>
+        /// Clicks a button and waits for the work it starts, as the window's own loop runs meanwhile.
+        /// </summary>
+        public static void Click(UpdaterForm form, string button)
+        {
+            Control<Button>(form, button).PerformClick();
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!Control<Button>(form, "connectButton").Enabled)
+            {
+                Assert.True(DateTime.UtcNow < deadline, "The work didn't end in time");
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>
+        /// Runs the action and answers each message box that it shows; gives their texts, which Mono's
+        /// message box keeps in a field of its own.
+        /// </summary>
+        public static List<string> AnswerMessageBoxes(Action action)
+        {
+            var texts = new List<string>();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += delegate
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(open => open.GetType().Name == "MessageBoxForm").ToList())
+                    {
+                        texts.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box));
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                action();
+            }
+            return texts;
         }
     }
 }

@@ -40,6 +40,7 @@ namespace WelroNia.Tests
                     Assert.Equal("CCCAM/CCIDU - Software v99, FPGA v12", lines[0]);
                     Assert.Equal("CCCAM-RXSM - Software v99", lines[1]);
                 }
+                Assert.Equal(99, new FirmwareImage("Cola.rom").BuildNumber);
 
                 File.WriteAllText("Cola.rom", "46:4C63\n47:4F4C\n");
                 Assert.Throws<InvalidOperationException>(() => new AtmelFirmwareImage("Cola.rom"));

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Text;
 using System.Windows.Forms;
 using WelroNia.USB;
@@ -42,12 +43,16 @@ namespace WelroNia.Tests
         }
 
         [Fact]
-        public void VersionCheck_ReadsTheBoardsBuild()
+        public void VersionCheck_ReadsTheBoardsBuild_AlsoAfterACommandThatGotNoReply()
         {
             Attach("7A00:23");
             using (var form = Updater.Open())
             using (var board = (UsbBootloaderInterface)Updater.Run(form, "FindUsbDevice", new StringBuilder()))
             {
+                Assert.Equal(23, board.ReadVersion());
+
+                // The cutdown board doesn't answer R; the read left waiting for it must not take the next reply.
+                Assert.Throws<DeviceCommsException>(() => board.SendAcknowledgedPacket(new[] { (byte)'R' }));
                 Assert.Equal(23, board.ReadVersion());
             }
         }
@@ -62,6 +67,11 @@ namespace WelroNia.Tests
                 Updater.Run(form, "ConnectAndReprogram", "USB");
 
                 Assert.Equal("Didn't find USB device (diagnostics on clipboard)", Updater.Control<TextBox>(form, "statusText").Text);
+            }
+
+            using (var board = new ColCutdownBootloaderInterface(null, new StringBuilder()))
+            {
+                Assert.False(board.TryConnectToBootloader(TimeSpan.FromSeconds(1), new BackgroundWorker { WorkerReportsProgress = true }));
             }
         }
     }
