@@ -12,8 +12,8 @@ namespace WelroNia
 
         public ArmFirmwareImage()
         {
-            Assembly _assembly = Assembly.GetExecutingAssembly();
-            using Stream resourceStream = _assembly.GetManifestResourceStream("WelroNia.FirmwareImages.ArmCola.pbin");
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            using Stream resourceStream = assembly.GetManifestResourceStream("WelroNia.FirmwareImages.ArmCola.pbin");
             if (resourceStream == null)
                 throw new NullReferenceException(String.Format("Can't find the embedded Arm firmware image"));
             LoadApplicationBytes(resourceStream);  //may throw

@@ -36,9 +36,9 @@ namespace WelroNia
         public AtmelFirmwareImage(ImageType imageType)
         {
             _imageType = imageType;
-            Assembly _assembly = Assembly.GetExecutingAssembly();
-            SelectImage(imageType, _assembly);
-            using Stream resourceStream = _assembly.GetManifestResourceStream(_resourceName);
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            SelectImage(imageType, assembly);
+            using Stream resourceStream = assembly.GetManifestResourceStream(_resourceName);
             if (resourceStream == null)
                 throw new NullReferenceException(String.Format(
                   "Can't find the firmware image {0} which should be embedded", _resourceName));
@@ -49,9 +49,9 @@ namespace WelroNia
         /// <summary>
         /// Any image type other than Cola selects the cut-down resource and its offset.
         /// </summary>
-        private void SelectImage(ImageType imageType, Assembly _assembly)
+        private void SelectImage(ImageType imageType, Assembly assembly)
         {
-            string[] names = _assembly.GetManifestResourceNames();
+            string[] names = assembly.GetManifestResourceNames();
 
             if (imageType == ImageType.Cola)
             {

@@ -12,8 +12,8 @@ namespace WelroNia
 
         public IpOduFirmwareImage()
         {
-            Assembly _assembly = Assembly.GetExecutingAssembly();
-            using Stream resourceStream = _assembly.GetManifestResourceStream("WelroNia.FirmwareImages.IP_ODU.bin");
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            using Stream resourceStream = assembly.GetManifestResourceStream("WelroNia.FirmwareImages.IP_ODU.bin");
             if (resourceStream == null)
                 throw new NullReferenceException(String.Format("Can't find the embedded IP_ODU firmware image"));
             LoadApplicationBytes(resourceStream);  //may throw

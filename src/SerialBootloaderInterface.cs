@@ -131,12 +131,12 @@ namespace WelroNia
             // Pads the image with zeros up to a whole number of 256-byte blocks, e.g. 1000 bytes
             // become 1024. An empty image still gives one zero-filled block, since (0-1)/256
             // truncates to 0.
-            var firmware2 =new byte[_blockLength*(1+(firmware.Length-1)/_blockLength)];
-            firmware.CopyTo(firmware2,0);
-            for (var address = 0; address < firmware2.Length; address += _blockLength)
+            var paddedFirmware =new byte[_blockLength*(1+(firmware.Length-1)/_blockLength)];
+            firmware.CopyTo(paddedFirmware,0);
+            for (var address = 0; address < paddedFirmware.Length; address += _blockLength)
             {
-                ReportStatus(string.Format("Writing block @ {0}/{1}", address, firmware2.Length),address,firmware2.Length);
-                if (!WriteBlock(firmware2, address))
+                ReportStatus(string.Format("Writing block @ {0}/{1}", address, paddedFirmware.Length),address,paddedFirmware.Length);
+                if (!WriteBlock(paddedFirmware, address))
                 {
                     ReportStatus(string.Format("Block write failed @ {0}", address));
                     return;

@@ -370,14 +370,14 @@ namespace WelroNia
             {
                 try
                 {
-                    var dfns = new DiagnosticFunctions(port);
+                    var functions = new DiagnosticFunctions(port);
 
-                    int swVersion = dfns.GetSoftwareVersion();
+                    int swVersion = functions.GetSoftwareVersion();
                     // A negative version falls through to the "doesn't support version queries"
                     // message, the same as a timeout.
                     if (swVersion >= 0)
                     {
-                        int fpgaVersion = dfns.GetFpgaVersion();
+                        int fpgaVersion = functions.GetFpgaVersion();
 
                         string msg = string.Format("Software v{0}, vFPGA {1}", swVersion, fpgaVersion);
                         MessageBox.Show(msg);

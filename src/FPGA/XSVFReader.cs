@@ -409,16 +409,16 @@ namespace WelroNia.FPGA
                     // Only the last chunk may leave the shift state; the earlier chunks must stay
                     // in it so the stream continues unbroken.
                     var hexResult = SendShiftStreamCommand(chunkBuffer.ToArray(), bitlenThisCall, j == 0 && exitStateAtEnd);
-                    var length1 = chunkBuffer.Count;
+                    var chunkLength = chunkBuffer.Count;
                     chunkBuffer.Clear();
-                    for (int i = 0; i < length1; i++)
+                    for (int i = 0; i < chunkLength; i++)
                     {
                         var nextByte = byte.Parse(hexResult.Substring(i*2, 2), NumberStyles.HexNumber);
 
                         // Each reply holds two hex characters per byte in the order the bytes were
-                        // sent, so it is reversed back into positions j to j+length1-1. A reply
-                        // shorter than 2*length1 characters makes Substring throw.
-                        readBuffer[j+length1-1 - i] = nextByte;
+                        // sent, so it is reversed back into positions j to j+chunkLength-1. A reply
+                        // shorter than 2*chunkLength characters makes Substring throw.
+                        readBuffer[j+chunkLength-1 - i] = nextByte;
                     }
                     remainingBitLength -= bitlenThisCall;
                 }

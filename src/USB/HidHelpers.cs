@@ -51,10 +51,10 @@ namespace WelroNia.USB
         {
             Guid HidGuid;
             HidD_GetHidGuid(out HidGuid);
-            var deviceInfoData = new SP_DEVICE_INTERFACE_DATA();
-            deviceInfoData.cbSize = (uint)Marshal.SizeOf(deviceInfoData);
+            var deviceInterfaceData = new SP_DEVICE_INTERFACE_DATA();
+            deviceInterfaceData.cbSize = (uint)Marshal.SizeOf(deviceInterfaceData);
 
-            if (SetupDiEnumDeviceInterfaces(hDeviceInfo, IntPtr.Zero, ref HidGuid, (uint)deviceIndex, out deviceInfoData))
+            if (SetupDiEnumDeviceInterfaces(hDeviceInfo, IntPtr.Zero, ref HidGuid, (uint)deviceIndex, out deviceInterfaceData))
             {
                 devInfoData = new SP_DEVINFO_DATA();
                 devInfoData.cbSize = (uint)Marshal.SizeOf(devInfoData);
@@ -69,7 +69,7 @@ namespace WelroNia.USB
 
                 // The 256 passed here is the detail buffer size, so a device path longer than the
                 // struct's path field cannot be returned.
-                if (!SetupDiGetDeviceInterfaceDetail(hDeviceInfo, ref deviceInfoData, ref deviceInterfaceDetail, 256,
+                if (!SetupDiGetDeviceInterfaceDetail(hDeviceInfo, ref deviceInterfaceData, ref deviceInterfaceDetail, 256,
                                                         out detailDataSize, ref devInfoData))
                 {
                     diagnostics.AppendLine(string.Format("Device {0}: SetupDiGetDeviceInterfaceDetail failed, skipping to next",
@@ -264,10 +264,10 @@ namespace WelroNia.USB
                 {
                     result.AppendLine(string.Format("Checking device index {0}", deviceIndex));
 
-                    var deviceInfoData = new SP_DEVICE_INTERFACE_DATA();
-                    deviceInfoData.cbSize = (uint)Marshal.SizeOf(deviceInfoData);
+                    var deviceInterfaceData = new SP_DEVICE_INTERFACE_DATA();
+                    deviceInterfaceData.cbSize = (uint)Marshal.SizeOf(deviceInterfaceData);
 
-                    if (SetupDiEnumDeviceInterfaces(hDeviceInfo, IntPtr.Zero, ref hidGuid, (uint)deviceIndex, out deviceInfoData))
+                    if (SetupDiEnumDeviceInterfaces(hDeviceInfo, IntPtr.Zero, ref hidGuid, (uint)deviceIndex, out deviceInterfaceData))
                     {
                         var devInfoData = new SP_DEVINFO_DATA();
                         devInfoData.cbSize = (uint)Marshal.SizeOf(devInfoData);
@@ -277,7 +277,7 @@ namespace WelroNia.USB
 
                         deviceInterfaceDetail.cbSize = (uint)(4 + Marshal.SystemDefaultCharSize);         // Trust me
 
-                        if (!SetupDiGetDeviceInterfaceDetail(hDeviceInfo, ref deviceInfoData, ref deviceInterfaceDetail, 256,
+                        if (!SetupDiGetDeviceInterfaceDetail(hDeviceInfo, ref deviceInterfaceData, ref deviceInterfaceDetail, 256,
                                                                 out detailDataSize, ref devInfoData))
                         {
                             result.AppendLine(string.Format("Device {0}: SetupDiGetDeviceInterfaceDetail failed", deviceIndex));

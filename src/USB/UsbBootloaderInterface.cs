@@ -237,11 +237,11 @@ namespace WelroNia.USB
         public abstract void RunApplication();
         public abstract int ReadVersion();
 
-        public bool TryConnectToBootloader(TimeSpan fromSeconds, BackgroundWorker backgroundWorker)
+        public bool TryConnectToBootloader(TimeSpan timeout, BackgroundWorker backgroundWorker)
         {
             // EnsureDeviceIsOpen throws when no device is found; the device is looked for again
             // until it is found or the timeout has passed.
-            var timeoutTime = DateTime.UtcNow.Add(fromSeconds);
+            var timeoutTime = DateTime.UtcNow.Add(timeout);
             do
             {
                 try
