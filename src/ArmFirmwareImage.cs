@@ -15,7 +15,7 @@ namespace WelroNia
             Assembly assembly = Assembly.GetExecutingAssembly();
             using Stream resourceStream = assembly.GetManifestResourceStream("WelroNia.FirmwareImages.ArmCola.pbin");
             if (resourceStream == null)
-                throw new NullReferenceException(String.Format("Can't find the embedded Arm firmware image"));
+                throw new NullReferenceException("Can't find the embedded Arm firmware image");
             LoadApplicationBytes(resourceStream);  //may throw
             ExtractBuildNumber();
         }

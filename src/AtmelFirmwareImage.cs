@@ -37,7 +37,7 @@ namespace WelroNia
         {
             _imageType = imageType;
             Assembly assembly = Assembly.GetExecutingAssembly();
-            SelectImage(imageType, assembly);
+            SelectImage(imageType);
             using Stream resourceStream = assembly.GetManifestResourceStream(_resourceName);
             if (resourceStream == null)
                 throw new NullReferenceException(String.Format(
@@ -49,10 +49,8 @@ namespace WelroNia
         /// <summary>
         /// Any image type other than Cola selects the cut-down resource and its offset.
         /// </summary>
-        private void SelectImage(ImageType imageType, Assembly assembly)
+        private void SelectImage(ImageType imageType)
         {
-            string[] names = assembly.GetManifestResourceNames();
-
             if (imageType == ImageType.Cola)
             {
                 _resourceName = "WelroNia.FirmwareImages.Cola.rom";

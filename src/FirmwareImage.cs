@@ -20,7 +20,6 @@ namespace WelroNia
 			_imageType = imageType;
 
 			Assembly myAssembly = Assembly.GetExecutingAssembly();
-			string[] names = myAssembly.GetManifestResourceNames();
 			string resourceName;
 			if (imageType == ImageType.Cola)
 			{
@@ -108,9 +107,8 @@ namespace WelroNia
 			uint word = BitConverter.ToUInt32(_firmwareBytes, _signatureWordOffset * 2);
 			if ((word & 0xFFFFFF00) != ApplicationVersionSignature)
 			{
-				string errormsg = string.Format("The {0} embedded firmware image does not appear to have a correct " +
-				                                "build signature at word {1}", _imageType, _signatureWordOffset);
-				throw new InvalidOperationException(errormsg);
+				throw new InvalidOperationException(string.Format("The {0} embedded firmware image does not appear to have a correct " +
+				                                                  "build signature at word {1}", _imageType, _signatureWordOffset));
 			}
 
 			return (byte)(word & 0xFF);

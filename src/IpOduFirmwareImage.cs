@@ -15,7 +15,7 @@ namespace WelroNia
             Assembly assembly = Assembly.GetExecutingAssembly();
             using Stream resourceStream = assembly.GetManifestResourceStream("WelroNia.FirmwareImages.IP_ODU.bin");
             if (resourceStream == null)
-                throw new NullReferenceException(String.Format("Can't find the embedded IP_ODU firmware image"));
+                throw new NullReferenceException("Can't find the embedded IP_ODU firmware image");
             LoadApplicationBytes(resourceStream);  //may throw
             ExtractBuildNumber();
         }

@@ -146,7 +146,7 @@ namespace WelroNia
             // Reached only when every block was acknowledged. Any failure returns early without
             // starting the application.
             RunApplication();
-            ReportStatus(string.Format("Programming complete"), 1, 1);
+            ReportStatus("Programming complete", 1, 1);
         }
 
         public void RunApplication()

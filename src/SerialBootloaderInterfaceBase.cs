@@ -181,7 +181,7 @@ namespace WelroNia
             }
             RunApplication();
             //indicate 100% completion
-            ReportStatus(String.Format("Programming complete"), 1, 1);
+            ReportStatus("Programming complete", 1, 1);
         }
 
         #region Command methods

@@ -18,7 +18,6 @@ namespace WelroNia.USB
     {
         const string UnitsVariable = "WELRONIA_HID_UNITS";
         const int ErrorIoPending = 997;
-        const ushort CutdownProductId = 0x7A00;
         const ushort SamE70ProductId = 0x7A01;
 
         static readonly object _lock = new object();

@@ -459,8 +459,7 @@ namespace WelroNia.FPGA
         {
             // For example, XSTATE to RUNTEST becomes "J1201".
             var hex = string.Join("", Array.ConvertAll(command, by => by.ToString("X2")));
-            var commandString = typeChar + hex;
-            return commandString;
+            return typeChar + hex;
         }
 
         public static bool MaskedArraysMatch(byte[] expected, byte[] actual, byte[] mask)

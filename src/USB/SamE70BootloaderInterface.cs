@@ -150,7 +150,7 @@ namespace WelroNia.USB
 
         public override int ReadVersion()
         {
-            byte[] verData = SendAcknowledgedPacket            (new byte[] { (byte)'V' });
+            byte[] verData = SendAcknowledgedPacket(new byte[] { (byte)'V' });
             // The board sends the version as ASCII hex padded with NULs. Anything that is not hex
             // makes uint.Parse throw.
             string str = Encoding.ASCII.GetString(verData).Trim('\0');
