@@ -23,7 +23,7 @@ namespace WelroNia
         {
             uint version;
             if (!uint.TryParse(_commandInterface.SendAsciiCommand("V"), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out version)
-                || (version & 0xFFFFFF00) != 0x434F4C00)  // "COL"
+                || (version & 0xFFFFFF00) != AtmelFirmwareImage.ApplicationVersionSignature)  // "COL"
                 return -1;
             return (int)(version & 0xFF);
         }

@@ -207,7 +207,7 @@ namespace WelroNia
             // timeout throws before this line.
             var version = uint.Parse(new string(chars.ToArray()), NumberStyles.HexNumber);
 
-            if ((version & 0xFFFFFF00) != 0x434F4C00)  // "COL"
+            if ((version & 0xFFFFFF00) != AtmelFirmwareImage.ApplicationVersionSignature)  // "COL"
             {
                 return 0;
             }

@@ -268,7 +268,7 @@ namespace WelroNia
             uint version = uint.Parse(new string(chars.ToArray()), System.Globalization.NumberStyles.HexNumber);
             // Without the "COL" signature in the top 24 bits, the version counts as 0, so any
             // image with a build number above 0 is treated as newer.
-            if ((version & 0xffffff00) != 0x434F4C00) //'COL.'
+            if ((version & 0xffffff00) != AtmelFirmwareImage.ApplicationVersionSignature) //'COL.'
                 return 0;
             // Keeps only the low byte, so build numbers range from 0 to 255.
             return (byte)(version & 0xff); //slice off the top byte

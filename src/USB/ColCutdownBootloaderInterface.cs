@@ -83,7 +83,7 @@ namespace WelroNia.USB
             string fwVersion = Encoding.ASCII.GetString(SendAcknowledgedPacket(new byte[] { (byte)'V' })).Trim('\0');
             // The reply must be hex text, or Parse throws.
             UInt32 raw_version = UInt32.Parse(fwVersion, NumberStyles.HexNumber);
-            if ((raw_version & 0xffffff00) == 0x434F4C00) // starts with "COL"
+            if ((raw_version & 0xffffff00) == AtmelFirmwareImage.ApplicationVersionSignature) // starts with "COL"
             {
                 // Only the low byte is the version number.
                 return (byte)(raw_version & 0xff);
