@@ -10,7 +10,7 @@ namespace WelroNia.Tests
     /// <summary>
     /// The boards are the stand-in's, attached through WELRONIA_HID_UNITS (PID:build).
     /// </summary>
-    public class UsbJobTests
+    public class UsbHidTests
     {
         static void Attach(string boards)
         {

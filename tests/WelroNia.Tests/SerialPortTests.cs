@@ -9,7 +9,7 @@ namespace WelroNia.Tests
     /// <summary>
     /// Needs the modem-line library from stubs/ preloaded, as the README's test command does.
     /// </summary>
-    public class SerialJobTests
+    public class SerialPortTests
     {
         static byte[] PaddedToBlocks(byte[] image, int blockLength)
         {
